@@ -169,7 +169,7 @@ namespace CustomSerializer
                             if (t == typeof(string)) // strings have to be initialized...
                                 arr.Add("");
                             else
-                                arr.Add(Activator.CreateInstance(t));
+                                arr.Add(t.IsValueType ? Activator.CreateInstance(t) : GetObjectFromType(value, t) ?? Activator.CreateInstance(t));
                             fi.SetValue(newCurObj, arr);
                         }
                     }
@@ -194,7 +194,7 @@ namespace CustomSerializer
                         if (t == typeof(string)) // strings have to be initialized...
                             arr[index] = "";
                         else
-                            arr[index] = Activator.CreateInstance(t);
+                            arr[index] = GetObjectFromType(value, t) ?? Activator.CreateInstance(t);
                     }
                     object val2 = GetObjectFromType(value, t);
                     if (val2 != null)
@@ -218,11 +218,11 @@ namespace CustomSerializer
                         }
                         else
                         {
-                            val = Activator.CreateInstance(fi.FieldType);
+                            val = GetObjectFromType(value, fi.FieldType) ?? Activator.CreateInstance(fi.FieldType);
                         }
                         fi.SetValue(newCurObj, val);
                     }
-                    object val2 = GetObjectFromType(value, val.GetType());
+                    object val2 = GetObjectFromType(value, fi.FieldType);
                     if (val2 != null)
                         fi.SetValue(newCurObj, val2);
                 }
@@ -403,7 +403,7 @@ namespace CustomSerializer
                 {
                     writer.Write(path + " = \"" + obj.ToString() + "\"\r\n");
                 }
-                else if (type == typeof(IPAddress))
+                else if (obj is IPAddress)
                 {
                     IPAddress ip = (IPAddress)obj;
                     writer.Write(path + " = " + ip.ToString() + "\r\n");

@@ -16,6 +16,13 @@ namespace CustomSerializer
     }
 
     /// <summary>
+    /// Placeholder type registered for enum values.
+    /// </summary>
+    public enum ENUM_PLACEHOLDER
+    {
+    }
+
+    /// <summary>
     /// Serializes and Deserializes types to Byte Arrays.
     /// </summary>
     public class CompactSerializer
@@ -318,7 +325,7 @@ namespace CustomSerializer
             else if (type.IsEnum)
             {
                 Type un = Enum.GetUnderlyingType(type);
-                return ReadFromStream(ms, un);
+                return Enum.ToObject(type, ReadFromStream(ms, un));
             }
             else if (type == typeof(Array) || type.BaseType == typeof(Array)) // type is an array or type is a subclass of array (byte[] i guess) b/c some data sends ArrayTypes that are really byte[] and vice versa
             {
@@ -350,7 +357,7 @@ namespace CustomSerializer
                 Type listType = GetType(BitConverter.ToUInt16(bytes, 0));
                 ms.Read(bytes, 0, 2);
                 ushort listLength = BitConverter.ToUInt16(bytes, 0);
-                IList _list = (IList)Activator.CreateInstance(typeof(List<>).MakeGenericType(listType));
+                IList _list = (IList)Activator.CreateInstance(type);
                 for (int i = 0; i < listLength; ++i)
                 {
                     _list.Add(ReadFromStream(ms, listType));
