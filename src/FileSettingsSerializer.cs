@@ -130,6 +130,7 @@ namespace CustomSerializer
             object newCurObj = currentObject;
             object val = null;
             FieldInfo fi = null;
+            Stack<Action> storeBacks = new Stack<Action>(); // structs are changed in boxed copies, stored back at the end
 
             // Iterate down the class hierarchy to find the field (if it exists)
             foreach (string _name in names)
@@ -202,6 +203,11 @@ namespace CustomSerializer
                         arr[index] = val2;
                     }
                     val = arr[index];
+                    if (val2 == null && t.IsValueType)
+                    {
+                        object box = val;
+                        storeBacks.Push(() => arr[index] = box);
+                    }
                 }
                 else // The field is not an array or list, it's just a normal class
                 {
@@ -225,9 +231,17 @@ namespace CustomSerializer
                     object val2 = GetObjectFromType(value, fi.FieldType);
                     if (val2 != null)
                         fi.SetValue(newCurObj, val2);
+                    else if (fi.FieldType.IsValueType)
+                    {
+                        FieldInfo field = fi;
+                        object parent = newCurObj, box = val;
+                        storeBacks.Push(() => field.SetValue(parent, box));
+                    }
                 }
                 newCurObj = val;
             }
+            while (storeBacks.Count > 0)
+                storeBacks.Pop()();
             return fi;
         }
 
@@ -427,7 +441,7 @@ namespace CustomSerializer
                 }
                 else
                 {
-                    foreach (FieldInfo fi in type.GetFields())
+                    foreach (FieldInfo fi in type.GetFields(BindingFlags.Public | BindingFlags.Instance))
                     {
                         string name = fi.Name;
                         object val = fi.GetValue(obj);

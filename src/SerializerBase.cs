@@ -47,6 +47,7 @@ namespace CustomSerializer
             RegisterType(11, typeof(string), typeof(string));
             RegisterType(12, typeof(Array));
             RegisterType(13, typeof(ENUM_PLACEHOLDER));
+            RegisterType(14, typeof(long), typeof(long));
         }
 
         public static IEnumerable<Type> GetRegisteredTypes()
@@ -180,7 +181,7 @@ namespace CustomSerializer
                 if (str == null)
                     str = "";
                 byte[] bytes = System.Text.Encoding.UTF8.GetBytes(str);
-                ms.Write(BitConverter.GetBytes((ushort)bytes.Length), 0, 2);
+                ms.Write(BitConverter.GetBytes(checked((ushort)bytes.Length)), 0, 2);
                 ms.Write(bytes, 0, bytes.Length);
             }
             else if (type.IsEnum)
@@ -197,7 +198,7 @@ namespace CustomSerializer
                     objs = Array.CreateInstance(arrayType, 0);
                 ushort arrayId = GetTypeId(arrayType);
                 ms.Write(BitConverter.GetBytes(arrayId), 0, 2);
-                ushort arrayLength = (ushort)objs.Length;
+                ushort arrayLength = checked((ushort)objs.Length);
                 ms.Write(BitConverter.GetBytes(arrayLength), 0, 2);
 
                 if (arrayType == typeof(byte))
@@ -225,7 +226,7 @@ namespace CustomSerializer
 
                 ushort arrayId = GetTypeId(listParamType);
                 ms.Write(BitConverter.GetBytes(arrayId), 0, 2);
-                ushort arrayLength = (ushort)list.Count;
+                ushort arrayLength = checked((ushort)list.Count);
                 ms.Write(BitConverter.GetBytes(arrayLength), 0, 2);
                 for (int i = 0; i < list.Count; ++i)
                 {
@@ -331,6 +332,8 @@ namespace CustomSerializer
             {
                 ms.Read(bytes, 0, 2);
                 Type arrayType = GetType(BitConverter.ToUInt16(bytes, 0));
+                if (arrayType == typeof(ENUM_PLACEHOLDER) && type.IsArray) // read enums with the width of the declared type
+                    arrayType = type.GetElementType();
                 ms.Read(bytes, 0, 2);
                 ushort arrayLength = BitConverter.ToUInt16(bytes, 0);
                 if (arrayType == typeof(byte))
@@ -355,6 +358,8 @@ namespace CustomSerializer
             {
                 ms.Read(bytes, 0, 2);
                 Type listType = GetType(BitConverter.ToUInt16(bytes, 0));
+                if (listType == typeof(ENUM_PLACEHOLDER)) // read enums with the width of the declared type
+                    listType = type.GetGenericArguments()[0];
                 ms.Read(bytes, 0, 2);
                 ushort listLength = BitConverter.ToUInt16(bytes, 0);
                 IList _list = (IList)Activator.CreateInstance(type);
@@ -381,9 +386,9 @@ namespace CustomSerializer
                             field.SetValue(obj, ReadFromStream(ms, field.FieldType));
                         }
                     }
-                    catch (Exception)
+                    catch (Exception e)
                     {
-                        Console.WriteLine("deserialize error");
+                        throw new Exception("CompactSerializer: deserialize error in " + type.Name + "." + field.Name, e);
                     }
                 }
                 return obj;

@@ -16,6 +16,12 @@ namespace CustomSerializer.Tests
         Blue
     }
 
+    public enum Tiny : byte
+    {
+        Low,
+        High
+    }
+
     public class Part
     {
         [FieldOrder(1)] public int Id;
@@ -74,7 +80,9 @@ namespace CustomSerializer.Tests
     {
         [FieldOrder(1)] public Shade[] Shades;
         [FieldOrder(2)] public List<Shade> ShadeList;
-        [FieldOrder(3)] public int After;
+        [FieldOrder(3)] public Tiny[] Tinies;
+        [FieldOrder(4)] public List<Tiny> TinyList;
+        [FieldOrder(5)] public int After;
     }
 
     public class Unregistered
@@ -149,11 +157,15 @@ namespace CustomSerializer.Tests
             {
                 Shades = new[] { Shade.Blue, Shade.Red },
                 ShadeList = new List<Shade> { Shade.Green, Shade.Blue },
+                Tinies = new[] { Tiny.High, Tiny.Low },
+                TinyList = new List<Tiny> { Tiny.High },
                 After = 77
             });
 
             Assert.Equal(new[] { Shade.Blue, Shade.Red }, back.Shades);
             Assert.Equal(new List<Shade> { Shade.Green, Shade.Blue }, back.ShadeList);
+            Assert.Equal(new[] { Tiny.High, Tiny.Low }, back.Tinies);
+            Assert.Equal(new List<Tiny> { Tiny.High }, back.TinyList);
             Assert.Equal(77, back.After);
         }
 
@@ -161,6 +173,7 @@ namespace CustomSerializer.Tests
         public void ValuesOnTheirOwnRoundTrip()
         {
             Assert.Equal("text", RoundTrip("text"));
+            Assert.Equal(-5000000000L, RoundTrip(-5000000000L));
             Assert.Equal(new[] { 1, 2, 3 }, RoundTrip(new[] { 1, 2, 3 }));
             Assert.Equal(new[] { "x", "y" }, (string[])CompactSerializer.Deserialize(
                 CompactSerializer.Serialize(new List<string> { "x", "y" })));
@@ -197,6 +210,12 @@ namespace CustomSerializer.Tests
             Assert.Contains("Type id not found: 1099",
                 Assert.ThrowsAny<Exception>(() => CompactSerializer.Deserialize(new byte[] { 0x4B, 0x04 })).Message);
             Assert.DoesNotContain(typeof(Unregistered), CompactSerializer.GetRegisteredTypes());
+            byte[] data = CompactSerializer.Serialize(new EnumHolder());
+            data[2] = 0x4B; // the Shades array's element type id becomes 1099
+            data[3] = 0x04;
+            Assert.Contains("Type id not found: 1099",
+                Assert.ThrowsAny<Exception>(() => CompactSerializer.Deserialize(data)).InnerException.Message);
+            Assert.Throws<OverflowException>(() => CompactSerializer.Serialize(new string('x', 65536)));
         }
 
         [Fact]

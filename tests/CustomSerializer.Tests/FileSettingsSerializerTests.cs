@@ -14,6 +14,13 @@ namespace CustomSerializer.Tests
         public int Depth;
     }
 
+    public struct Spot
+    {
+        public static readonly Spot Origin = new Spot();
+        public int X;
+        public int Y;
+    }
+
     public class AppSettings : FileSettingsSerializer
     {
         public string Name = "app";
@@ -24,6 +31,8 @@ namespace CustomSerializer.Tests
         public int[] Values = { 4, 5 };
         public List<string> Tags = new List<string> { "a", "b" };
         public Inner Nested = new Inner { Depth = 2 };
+        public Spot Corner = new Spot { X = 1, Y = 2 };
+        public Spot[] Spots;
         public string Unset = null;
     }
 
@@ -64,7 +73,7 @@ namespace CustomSerializer.Tests
             {
                 "Name = \"app\"", "Count = 3", "Tint = RGB(255,10,20,30)", "Address = 192.0.2.1",
                 "Shade = Green", "Values[1] = 5", "Values[0] = 4", "Tags[1] = \"b\"", "Tags[0] = \"a\"",
-                "Nested.Depth = 2"
+                "Nested.Depth = 2", "Corner.X = 1", "Corner.Y = 2"
             }, File.ReadAllLines(path));
         }
 
@@ -89,7 +98,8 @@ namespace CustomSerializer.Tests
             AppSettings saved = new AppSettings
             {
                 Name = "changed", Count = -1, Tint = Color.FromArgb(1, 2, 3, 4), Address = IPAddress.Parse("198.51.100.9"),
-                Shade = Shade.Blue, Values = new[] { 7, 8, 9 }, Tags = new List<string> { "x" }, Nested = new Inner { Depth = 6 }
+                Shade = Shade.Blue, Values = new[] { 7, 8, 9 }, Tags = new List<string> { "x" }, Nested = new Inner { Depth = 6 },
+                Corner = new Spot { X = 5, Y = 6 }
             };
             saved.SetFilename(path);
             saved.SaveSettings();
@@ -104,6 +114,7 @@ namespace CustomSerializer.Tests
             Assert.Equal(new[] { 7, 8, 9 }, loaded.Values);
             Assert.Equal(new List<string> { "x", "b" }, loaded.Tags);
             Assert.Equal(6, loaded.Nested.Depth);
+            Assert.Equal((5, 6), (loaded.Corner.X, loaded.Corner.Y));
         }
 
         [Fact]
@@ -124,7 +135,7 @@ namespace CustomSerializer.Tests
         {
             File.WriteAllLines(path, new[]
             {
-                "no equals sign", "Nobody = 5", "Count = 8", "Values[3] = 6", "Tags[2] = \"c\"", "Nested.Depth = 4"
+                "no equals sign", "Nobody = 5", "Count = 8", "Values[3] = 6", "Tags[2] = \"c\"", "Nested.Depth = 4", "Spots[1].X = 7"
             });
             AppSettings settings = new AppSettings();
             settings.SetFilename(path);
@@ -135,6 +146,7 @@ namespace CustomSerializer.Tests
             Assert.Equal(new[] { 4, 5, 0, 6 }, settings.Values);
             Assert.Equal(new List<string> { "a", "b", "c" }, settings.Tags);
             Assert.Equal(4, settings.Nested.Depth);
+            Assert.Equal(7, settings.Spots[1].X);
         }
 
         [Fact]
