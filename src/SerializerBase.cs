@@ -264,7 +264,7 @@ namespace CustomSerializer
             byte[] bytes = new byte[10];
             if (type == typeof(bool))
             {
-                return (ms.ReadByte() != 0) ? true : false;
+                return ms.ReadByte() != 0;
             }
             else if (type == typeof(byte))
             {
