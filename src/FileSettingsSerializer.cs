@@ -93,7 +93,6 @@ namespace CustomSerializer
             }
             if (lines != null)
             {
-                int i = 0;
                 foreach (string lineraw in lines)
                 {
                     string line = lineraw.Trim();
@@ -108,7 +107,6 @@ namespace CustomSerializer
 
                         }
                     }
-                    i++;
                 }
             }
             return true;
